@@ -33,8 +33,9 @@ namespace BrisaFen.Editor.Web {
     public string Path {
       get => string.Join("/", _paths.ToArray());
       // Outer slashes are trimmed before splitting, so "/a/b/" is stored as the two segments "a"
-      // and "b".
-      set => _paths = (value ?? string.Empty).Trim('/').Split('/').ToList();
+      // and "b", and an empty path as no segment at all.
+      set => _paths = (value ?? string.Empty).Trim('/').Split('/')
+        .SkipWhile(string.IsNullOrEmpty).ToList();
     }
     
     public Dictionary<string, string> Parameters {

@@ -153,8 +153,10 @@ namespace BrisaFen.Editor.Web {
     }
     
     private void TrackFocusState() {
+      // Once another window has taken the focus that SetFocus recorded, the owning window is
+      // repainted once.
       if (_hasFocus && 
-          (UnityEngine.Object) FocusedWindow != this) {
+          (UnityEngine.Object) FocusedWindow != Window) {
         _hasFocus = false;
         Window.Repaint();
       }
@@ -168,6 +170,7 @@ namespace BrisaFen.Editor.Web {
       _isSyncingFocus = true;
       if (WebView != null) {
         if (value) {
+          _hasFocus = true;
           WebView.SetHostView(View);
           WebView.Show();
           // On the macOS editor, gaining focus also schedules five extra hide-and-show refreshes
