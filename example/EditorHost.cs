@@ -53,6 +53,15 @@ namespace BrisaFen.Editor.Web.Example {
       Send(window, "OnGUI");
     }
 
+    /// <summary>
+    /// Closes the window as the editor does: OnDisable, OnDestroy, then the object is destroyed.
+    /// </summary>
+    public static void Close(EditorWindow window) {
+      Send(window, "OnDisable");
+      Send(window, "OnDestroy");
+      UnityEngine.Object.DestroyImmediate(window, true);
+    }
+
     public static void SetDocked(EditorWindow window, bool docked) =>
       typeof(EditorWindow).GetProperty("docked", _fullBindingFlags).SetValue(window, docked);
   }

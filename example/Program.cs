@@ -6,11 +6,9 @@
  */
 using System;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using UnityEditor;
 using UnityEngine;
-using UnityEngine.Networking;
 namespace BrisaFen.Editor.Web.Example {
   public static class Program {
     private const string _usage =
@@ -126,9 +124,7 @@ namespace BrisaFen.Editor.Web.Example {
           EditorHost.Send(window, "OnDisable");
           break;
         case "close":
-          EditorHost.Send(window, "OnDisable");
-          EditorHost.Send(window, "OnDestroy");
-          UnityEngine.Object.DestroyImmediate(window, true);
+          EditorHost.Close(window);
           Console.WriteLine("window closed");
           return false;
         default:

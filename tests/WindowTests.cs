@@ -18,11 +18,8 @@ namespace BrisaFen.Editor.Web.Tests {
     public WindowTests() => EditorHost.Load();
 
     public void Dispose() {
-      if (_window != null) {
-        EditorHost.Send(_window, "OnDisable");
-        EditorHost.Send(_window, "OnDestroy");
-        UnityEngine.Object.DestroyImmediate(_window, true);
-      }
+      if (_window != null)
+        EditorHost.Close(_window);
     }
 
     [Fact]
