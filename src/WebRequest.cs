@@ -65,11 +65,13 @@ namespace BrisaFen.Editor.Web {
       Action progress = null) {
       // Declared before it is assigned so the lambda can refer to itself when it unsubscribes.
       EditorApplication.CallbackFunction closureCallback = null;
+      var ended = false;
 
       closureCallback = () => {
         try {
           if (!update.MoveNext()) {
             if (end != null) {
+              ended = true;
               end();
             }
 
@@ -80,14 +82,15 @@ namespace BrisaFen.Editor.Web {
             }
           }
         } catch (Exception ex) {
-          // On an exception the end action still runs, so the handler and the disposal still
-          // happen before the error is logged and the callback removed.
-          if (end != null) {
+          // The callback is removed first. If the end action has not run yet, it still runs, so
+          // the handler and the disposal happen before the error is logged; one that threw itself
+          // is not run again.
+          EditorApplication.update -= closureCallback;
+          if (end != null && !ended) {
             end();
           }
 
           UnityEngine.Debug.LogException(ex);
-          EditorApplication.update -= closureCallback;
         }
       };
 

@@ -105,10 +105,17 @@ namespace BrisaFen.Editor.Web {
     private Type FindType(string typeName) {
       foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies()) {
         // Compares simple type names ignoring case and returns the first match in assembly order,
-        // or null if there is none.
-        foreach (var type in assembly.GetTypes()) {
-          if (type.Name.Equals(typeName, _ignoreCase) ||
-              type.Name.Contains("+" + typeName)) {
+        // or null if there is none. Of an assembly whose types cannot all be loaded, the types
+        // that did load are searched.
+        Type[] types;
+        try {
+          types = assembly.GetTypes();
+        } catch (ReflectionTypeLoadException ex) {
+          types = ex.Types;
+        }
+        foreach (var type in types) {
+          if (type != null && (type.Name.Equals(typeName, _ignoreCase) ||
+              type.Name.Contains("+" + typeName))) {
             return type;
           }
         }

@@ -86,6 +86,18 @@ namespace BrisaFen.Editor.Web.Tests {
     }
 
     [Fact]
+    public void Send_AThrowingHandlerRunsOnceAndLeavesTheUpdateLoop() {
+      var calls = 0;
+      var before = EditorApplication.update;
+      new WebRequest(_baseUrl).Send(
+        _ => throw new InvalidOperationException($"call {++calls}"), _ => { });
+      EditorHost.RunUntil(() => calls > 0);
+      EditorHost.Update();
+      Assert.Equal(1, calls);
+      Assert.Same(before, EditorApplication.update);
+    }
+
+    [Fact]
     public void Send_WithoutAHandlerThrowsBeforeQueueing() {
       var request = new WebRequest(_baseUrl);
       var before = EditorApplication.update;

@@ -4,7 +4,10 @@
  * closes its window, so no focus check stays on the update loop.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using BrisaFen.Editor.Web.Example;
 using UnityEditor;
@@ -44,6 +47,38 @@ namespace BrisaFen.Editor.Web.Tests {
       Assert.NotNull(view.HostView);
       Assert.Equal(new Rect(0, 0, 700, 500), view.Rect);
       Assert.Single(Regex.Matches(output, "LoadURL"));
+    }
+
+    [Fact]
+    public void Open_AnAssemblyWhoseTypesCannotAllLoadDoesNotStopTheWindow() {
+      // The example runs with a startup hook, loaded before the editor's types, that holds a type
+      // whose base type's assembly is missing.
+      var coreLibrary = typeof(object).Assembly;
+      var missing = new PersistedAssemblyBuilder(new AssemblyName("Missing"), coreLibrary);
+      var gone = missing.DefineDynamicModule("Missing").DefineType("Gone", TypeAttributes.Public);
+      gone.CreateType();
+      var hook = new PersistedAssemblyBuilder(new AssemblyName("Hook"), coreLibrary);
+      var module = hook.DefineDynamicModule("Hook");
+      module.DefineType("Derived", TypeAttributes.Public, gone).CreateType();
+      var startup = module.DefineType("StartupHook", TypeAttributes.Public);
+      startup.DefineMethod("Initialize", MethodAttributes.Public | MethodAttributes.Static)
+        .GetILGenerator().Emit(OpCodes.Ret);
+      startup.CreateType();
+      var path = Path.Combine(Path.GetTempPath(), $"Hook{Guid.NewGuid():N}.dll");
+      hook.Save(path);
+
+      var example = typeof(EditorHost).Assembly.Location;
+      var start = new ProcessStartInfo("dotnet", [example, "open", _url]) {
+        RedirectStandardInput = true,
+        RedirectStandardOutput = true,
+        Environment = { ["DOTNET_STARTUP_HOOKS"] = path }
+      };
+      using var process = Process.Start(start);
+      process.StandardInput.Close();
+      var output = process.StandardOutput.ReadToEnd();
+      process.WaitForExit();
+      File.Delete(path);
+      Assert.Contains("LoadURL", output);
     }
 
     [Fact]
