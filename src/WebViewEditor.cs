@@ -38,7 +38,7 @@ namespace BrisaFen.Editor.Web {
       .GetValue(Window, null);
 
     public EditorWindow FocusedWindow => 
-      UnityEditor.EditorWindow.focusedWindow;
+      EditorWindow.focusedWindow;
     
     protected object View => typeof(EditorWindow)
       .GetField("m_Parent", _fullBindingFlags)!
@@ -134,13 +134,9 @@ namespace BrisaFen.Editor.Web {
 
     private void Init(Rect rect) {
       _isOffline = false;
-      var x = (int) rect.x;
-      var y = (int) rect.y;
-      var width = (int) rect.width;
-      var height = (int) rect.height;
 
       WebView = new WebViewWrapper();
-      WebView.InitWebView(View, x, y, width, height,
+      WebView.InitWebView(View, (int) rect.x, (int) rect.y, (int) rect.width, (int) rect.height,
         false);
       WebView.AllowRightClickMenu(false);
 
@@ -156,7 +152,7 @@ namespace BrisaFen.Editor.Web {
       // Once another window has taken the focus that SetFocus recorded, the owning window is
       // repainted once.
       if (_hasFocus && 
-          (UnityEngine.Object) FocusedWindow != Window) {
+          FocusedWindow != Window) {
         _hasFocus = false;
         Window.Repaint();
       }
