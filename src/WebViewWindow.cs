@@ -15,7 +15,7 @@ using Debug = UnityEngine.Debug;
 namespace BrisaFen.Editor.Web {
   [Obsolete]
   public class WebViewWindow : EditorWindow {
-    private static List<KeyValuePair<Action, double>> _delayedAction =
+    private static List<KeyValuePair<Action, double>> _delayedActions =
       new List<KeyValuePair<Action, double>>();
 
     private WebViewEditor _webViewEditor;
@@ -107,7 +107,7 @@ namespace BrisaFen.Editor.Web {
     /// on the first update at or after that time.
     /// </summary>
     private static void ExecuteDelayed(Action action, double delay) =>
-        _delayedAction.Add(new KeyValuePair<Action, double>(action, 
+        _delayedActions.Add(new KeyValuePair<Action, double>(action, 
           EditorApplication.timeSinceStartup + delay));
 
     [InitializeOnLoadMethod]
@@ -117,18 +117,18 @@ namespace BrisaFen.Editor.Web {
     private static void OnEditorUpdate() {
       // Walking backwards lets RemoveAt drop entries without skipping any. Actions queued while
       // this loop runs land above the current index and wait for a later update.
-      for (var idx = _delayedAction.Count - 1; idx > -1; --idx) {
+      for (var idx = _delayedActions.Count - 1; idx > -1; --idx) {
         if (EditorApplication.timeSinceStartup >=
-            _delayedAction[idx].Value) {
+            _delayedActions[idx].Value) {
           try {
-            if (_delayedAction[idx].Key != null)
-              _delayedAction[idx].Key();
+            if (_delayedActions[idx].Key != null)
+              _delayedActions[idx].Key();
           } catch (Exception ex) {
             Debug.LogException(ex);
           }
 
           // Removed even when it threw, so each action runs at most once.
-          _delayedAction.RemoveAt(idx);
+          _delayedActions.RemoveAt(idx);
         }
       }
     }
@@ -148,7 +148,7 @@ namespace BrisaFen.Editor.Web {
         // Centres on the desktop containing the point (1, 1). An ArgumentException falls back to a
         // fixed centre, and any other exception leaves the position unchanged.
         position.center = InternalEditorUtility
-          .GetBoundsOfDesktopAtPoint(UnityEngine.Vector2.one).center;
+          .GetBoundsOfDesktopAtPoint(Vector2.one).center;
       } catch (ArgumentException) {
         position.center = new Vector2(960f, 540f);
       } catch (Exception) {
